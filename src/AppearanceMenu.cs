@@ -88,7 +88,7 @@ internal sealed class AppearanceMenu
         // clamped to 0.15–1.6.
         var scale = Mathf.Clamp(Mathf.Min(Screen.height / 840f, Screen.width / 460f), .15f, 1.6f);
         // The corner offset is scaled too, so the margin keeps its proportion to the panel.
-        panel.localScale = Vector3.one * scale; panel.anchoredPosition = new(-26, -34) * scale; canvas.enabled = IsOpen;
+        panel.localScale = Vector3.one * scale; panel.anchoredPosition = new Vector2(-26, -34) * scale; canvas.enabled = IsOpen;
     }
 
     void Refresh()

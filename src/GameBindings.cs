@@ -26,6 +26,7 @@ internal sealed class GameBindings
     private readonly FieldInfo playerName = Field(typeof(PlayerAvatar), "playerName", typeof(string));
     private readonly FieldInfo worldSpaceName = Field(typeof(PlayerAvatar), "worldSpaceUIPlayerName", typeof(WorldSpaceUIPlayerName));
     private readonly FieldInfo currentMenuPage = Field(typeof(MenuManager), "currentMenuPage", typeof(MenuPage));
+    public bool MenuOpen() => MenuManager.instance && (MenuPage)currentMenuPage.GetValue(MenuManager.instance);
     public bool IsLocal(PlayerAvatar player) => (bool)isLocal.GetValue(player);
     /// <summary>
     /// Disabled or dead players count as unavailable.

@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Text;
 namespace NearbyHealth;
 
-internal enum HealthBand { Red, Yellow, Green }
 internal static class HealthRules
 {
     /// <summary>
