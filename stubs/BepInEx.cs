@@ -16,17 +16,15 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class BepInPlugin : Attribute
     {
-        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = Version; }
+        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; }
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInProcess : Attribute
     {
-        public BepInProcess(string ProcessName) { this.ProcessName = ProcessName; }
-        public string ProcessName { get; }
+        public BepInProcess(string ProcessName) { }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -48,12 +46,12 @@ namespace BepInEx.Logging
 {
     public sealed class ManualLogSource
     {
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
-        public string SourceName { get; }
+        private readonly string sourceName;
+        public ManualLogSource(string sourceName) { this.sourceName = sourceName; }
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
-        private void Log(string level, object data) => Console.WriteLine("[" + level + ": " + SourceName + "] " + data);
+        private void Log(string level, object data) => Console.WriteLine("[" + level + ": " + sourceName + "] " + data);
     }
 }
 
@@ -186,12 +184,10 @@ namespace BepInEx.Configuration
         {
             Description = description;
             AcceptableValues = acceptableValues;
-            Tags = tags;
         }
 
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
     }
 
     public abstract class AcceptableValueBase
@@ -222,11 +218,11 @@ namespace BepInEx.Configuration
     {
         public static readonly KeyboardShortcut Empty = new(KeyCode.None);
 
-        public KeyboardShortcut(KeyCode mainKey, params KeyCode[] modifiers) { MainKey = mainKey; Modifiers = modifiers; }
-        public KeyCode MainKey { get; }
-        public IEnumerable<KeyCode> Modifiers { get; }
+        private readonly KeyCode mainKey;
+        private readonly KeyCode[] modifiers;
+        public KeyboardShortcut(KeyCode mainKey, params KeyCode[] modifiers) { this.mainKey = mainKey; this.modifiers = modifiers; }
 
         /// <summary>The main key went down in this frame while every modifier is held; Empty is never down.</summary>
-        public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey);
+        public bool IsDown() => mainKey != KeyCode.None && Input.GetKeyDown(mainKey) && modifiers.All(Input.GetKey);
     }
 }
