@@ -1,4 +1,6 @@
 using System;
+using System.Collections;
+using System.Linq;
 using System.IO;
 using System.Reflection;
 using BepInEx.Logging;
@@ -117,4 +119,18 @@ public class RulesTests
         var error = Assert.Throws<TargetInvocationException>(() => field.Invoke(null, new object[] { typeof(PlayerHealth), name, type }));
         Assert.IsType<MissingFieldException>(error.InnerException);
     }
+
+    [Fact]
+    public void CrystalOverlayDrawsItsAtlasCell()
+    {
+        using var harness = new Harness("[Appearance]\nFrameSkin = Kristallmine\nAnimateWarningLights = false\n");
+        harness.Show("player Bob 40 100 0 1.5 5", "wait 0.5");
+        var beacons = Field(((IDictionary)Field(harness.Scenario.Plugin, "plates")).Values.Cast<object>().Single(), "beacons");
+        // Damage 1 shows crack frame 24 + 8 = 32: column 0 and, counted from the bottom, row 10 - 8 = 2 of the 4 × 11 atlas.
+        var us = (float[])Field(beacons, "us");
+        var vs = (float[])Field(beacons, "vs");
+        Assert.Equal((0f, .25f, 2 / 11f, 3 / 11f), (us[0], us[3], vs[0], vs[3]));
+    }
+
+    private static object Field(object owner, string name) => owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
 }
