@@ -62,7 +62,7 @@ namespace UnityEngine
             all.Remove(this);
             foreach (var component in components.ToArray())
             {
-                if (component is Behaviour { enabled: true } behaviour && activeInHierarchy) behaviour.Send("OnDisable");
+                if (component is Behaviour behaviour && behaviour.isActiveAndEnabled) behaviour.Send("OnDisable");
                 component.Send("OnDestroy");
                 component.destroyed = true;
             }

@@ -93,9 +93,9 @@ public sealed class Scenario
         if (!node.gameObject.activeSelf) return;
         var line = new StringBuilder(new string(' ', depth * 2)).Append(node.gameObject.name);
         if (node is RectTransform rect) line.Append(" at ").Append(Pair(rect.anchoredPosition)).Append(" size ").Append(Pair(rect.rect.size));
-        if (node.localScale.x != 1) line.Append(" scale ").Append(Text(node.localScale.x));
+        if (node.localScale.x != 1) line.Append(" scale ").Append(Format(node.localScale.x));
         var group = node.GetComponent<CanvasGroup>();
-        if (group) line.Append(" alpha ").Append(Text(group.alpha));
+        if (group) line.Append(" alpha ").Append(Format(group.alpha));
         var graphic = node.GetComponent<Graphic>();
         if (graphic && graphic.enabled)
         {
@@ -103,7 +103,7 @@ public sealed class Scenario
             line.Append(' ').Append(graphic.GetType().Name).Append($" #{color.r:X2}{color.g:X2}{color.b:X2}{color.a:X2}");
             if (graphic is Text text) line.Append(" \"").Append(text.text).Append("\" ").Append(text.fontSize);
             if (graphic.vertexCount >= 0) line.Append(" verts ").Append(graphic.vertexCount);
-            if (graphic.canvasRenderer && graphic.canvasRenderer.GetAlpha() != 1) line.Append(" alpha ").Append(Text(graphic.canvasRenderer.GetAlpha()));
+            if (graphic.canvasRenderer && graphic.canvasRenderer.GetAlpha() != 1) line.Append(" alpha ").Append(Format(graphic.canvasRenderer.GetAlpha()));
         }
         output.WriteLine(line);
         for (int index = 0; index < node.childCount; index++) Print(node.GetChild(index), depth + 1);
@@ -150,8 +150,8 @@ public sealed class Scenario
     private static KeyCode Key(string name) => Enum.Parse<KeyCode>(name, true);
     private static Vector3 Point(string[] words, int at) => new(Number(words[at]), Number(words[at + 1]), Number(words[at + 2]));
     private static float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);
-    private static string Text(float value) => value.ToString("0.##", CultureInfo.InvariantCulture);
-    private static string Pair(Vector2 value) => "(" + Text(value.x) + ", " + Text(value.y) + ")";
+    private static string Format(float value) => value.ToString("0.##", CultureInfo.InvariantCulture);
+    private static string Pair(Vector2 value) => "(" + Format(value.x) + ", " + Format(value.y) + ")";
 }
 
 public static class Program
