@@ -83,7 +83,7 @@ namespace BepInEx.Configuration
             if (bound != null) return (ConfigEntry<T>)bound;
             var created = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
             entries.Add(created);
-            if (values.TryGetValue(section + "\n" + key, out var text)) created.Load(text);
+            LoadSaved(created);
             Save();
             return created;
         }
@@ -92,8 +92,13 @@ namespace BepInEx.Configuration
         public void Reload()
         {
             values = Read();
-            foreach (var entry in entries)
-                if (values.TryGetValue(entry.Section + "\n" + entry.Key, out var text)) entry.Load(text);
+            foreach (var entry in entries) LoadSaved(entry);
+        }
+
+        /// <summary>Sets the entry from the value the file holds for it, if any.</summary>
+        private void LoadSaved(ConfigEntryBase entry)
+        {
+            if (values.TryGetValue(entry.Section + "\n" + entry.Key, out var text)) entry.Load(text);
         }
 
         public void Save()
