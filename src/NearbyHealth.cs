@@ -409,15 +409,15 @@ namespace NearbyHealth {
             crystalTarget = target;
             crystalUpdatedAt = now;
             // Each damage level adds 8 cracks, so at level 0 the layer is hidden.
-            int visibleCracks = Mathf.RoundToInt(crystalDamage * 8f);
+            int visibleCracks = Mathf.RoundToInt(crystalDamage * FrameSkin.CrackStepsPerBand);
             beacons.enabled = visibleCracks > 0;
             if (!beacons.enabled) return;
             // When animated, the effect cycles 24 frames at 10 per second, a 2.4 s loop. Frame 24
             // is the still image.
-            int effectFrame = animate ? Mathf.FloorToInt(now * 10f) % 24 : 24;
+            int effectFrame = animate ? Mathf.FloorToInt(now * 10f) % FrameSkin.ShardFrames : FrameSkin.ShardFrames;
             // The light only appears for damage above 1 and reaches full alpha at 2.
             byte lightAlpha = (byte)Mathf.RoundToInt(Mathf.Clamp01(crystalDamage - 1f) * 255f);
-            beacons.ShowCrystalDecay(24 + visibleCracks, effectFrame, lightAlpha);
+            beacons.ShowCrystalDecay(FrameSkin.ShardFrames + visibleCracks, effectFrame, lightAlpha);
         }
 
         /// <summary>
