@@ -34,7 +34,7 @@ public sealed class Plugin : BaseUnityPlugin
             canvas = go.GetComponent<Canvas>(); canvas.renderMode = RenderMode.ScreenSpaceOverlay; canvas.sortingOrder = 15;
             appearanceMenu = new AppearanceMenu(transform, font, skins, settings, Config);
             SceneManager.activeSceneChanged += OnSceneChanged;
-            ready = true; Logger.LogInfo("Nearby Health 1.6.7 loaded; local UI. Unity " + Application.unityVersion);
+            ready = true; Logger.LogInfo("Nearby Health " + Version + " loaded; local UI. Unity " + Application.unityVersion);
         }
         catch (Exception e) { Logger.LogError("Nearby Health disabled: " + e); enabled = false; }
     }
