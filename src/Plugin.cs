@@ -42,12 +42,12 @@ public sealed class Plugin : BaseUnityPlugin
     {
         // While a game menu is open the appearance menu is closed and no hotkeys are handled.
         if (!ready) return; if (bindings.MenuOpen()) { if (appearanceMenu.IsOpen) appearanceMenu.Close(); return; }
-        var designKey = settings.DesignMenuKey; if (designKey.IsDown()) { if (appearanceMenu.IsOpen) appearanceMenu.Close(); else appearanceMenu.Open(); return; }
+        if (settings.DesignMenuKey.IsDown()) { if (appearanceMenu.IsOpen) appearanceMenu.Close(); else appearanceMenu.Open(); return; }
         // While the appearance menu is open it receives all input, and the other hotkeys are
         // ignored.
         if (appearanceMenu.IsOpen) { appearanceMenu.HandleInput(); return; }
-        var reload = settings.ReloadKey; if (reload.IsDown()) { try { Config.Reload(); Logger.LogInfo("Configuration reloaded."); } catch (Exception e) { Logger.LogWarning("Config reload failed: " + e.Message); } }
-        var toggle = settings.ToggleKey; if (toggle.IsDown()) settings.Enabled.Value = !settings.Enabled.Value;
+        if (settings.ReloadKey.IsDown()) { try { Config.Reload(); Logger.LogInfo("Configuration reloaded."); } catch (Exception e) { Logger.LogWarning("Config reload failed: " + e.Message); } }
+        if (settings.ToggleKey.IsDown()) settings.Enabled.Value = !settings.Enabled.Value;
         if (settings.NameOnlyKey.IsDown()) settings.NameOnly.Value = !settings.NameOnly.Value;
     }
     /// <summary>
