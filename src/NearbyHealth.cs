@@ -251,7 +251,7 @@ namespace NearbyHealth {
 
         private void UpdateLayout(Settings settings, bool nameOnly, bool showNumbers, string frameStyle) {
             int nameSize = settings.NameFontSize.Value, numberSize = settings.HealthNumberFontSize.Value;
-            FrameSkin frame = nameOnly || skins == null ? null : skins.Frame(frameStyle);
+            FrameSkin skin = nameOnly || skins == null ? null : skins.Frame(frameStyle);
             bool insideNumbers = showNumbers && settings.HealthNumbersInsideBar.Value;
             float numberHeight = numberSize + 4f;
             Vector2 size = new Vector2(settings.HealthBarWidth.Value, settings.HealthBarHeight.Value);
@@ -265,28 +265,28 @@ namespace NearbyHealth {
             // to size at the end, so it doubles as the cached bar size.
             if (bar.gameObject.activeSelf == !nameOnly && nameText.fontSize == nameSize &&
                 numbers.fontSize == numberSize && track.sizeDelta == size &&
-                numberOutline.enabled == insideNumbers && ReferenceEquals(frame, activeFrame)) return;
+                numberOutline.enabled == insideNumbers && ReferenceEquals(skin, activeFrame)) return;
             bar.gameObject.SetActive(!nameOnly);
             // A different frame makes old crack damage meaningless, so the next crystal update
             // snaps.
-            if (!ReferenceEquals(frame, activeFrame)) crystalTarget = -1f;
-            activeFrame = frame;
+            if (!ReferenceEquals(skin, activeFrame)) crystalTarget = -1f;
+            activeFrame = skin;
             // Edges are x = left, y = right, z = bottom, w = top. Without a frame, the defaults
             // 144x8 give an outer size of 148x12 with the inner centre at 6.
-            Vector4 border = frame == null ? Vector4.one * BarBorder : frame.Edges(size.y);
-            this.frame.Apply(frame, border, null);
-            if (frame != null && frame.WarningLights) {
+            Vector4 edges = skin == null ? Vector4.one * BarBorder : skin.Edges(size.y);
+            frame.Apply(skin, edges);
+            if (skin != null && skin.WarningLights) {
                 // The lights layer is created on first use as the bar's last child, so it draws
                 // over the track and fill. The frame layer is the first child and draws beneath
                 // them.
                 if (!beacons) beacons = FrameLayer("Warning lights");
-                beacons.Apply(frame, border, frame.WarningLights);
+                beacons.Apply(skin, edges, skin.WarningLights);
             } else if (beacons) {
                 beacons.enabled = false;
             }
-            this.border.enabled = trackImage.enabled = frame == null;
-            fill.sprite = frame == null ? null : frame.Fill;
-            fill.type = frame == null ? Image.Type.Simple : Image.Type.Sliced;
+            border.enabled = trackImage.enabled = skin == null;
+            fill.sprite = skin == null ? null : skin.Fill;
+            fill.type = skin == null ? Image.Type.Simple : Image.Type.Sliced;
             nameText.fontSize = nameSize;
             numbers.fontSize = numberSize;
             numberOutline.enabled = insideNumbers;
@@ -295,9 +295,9 @@ namespace NearbyHealth {
             numbers.resizeTextForBestFit = insideNumbers;
             numbers.resizeTextMinSize = 8;
             numbers.resizeTextMaxSize = numberSize;
-            float innerCenter = size.y / 2f + border.z;
-            float outerWidth = size.x + border.x + border.y;
-            float outerHeight = size.y + border.z + border.w;
+            float innerCenter = size.y / 2f + edges.z;
+            float outerWidth = size.x + edges.x + edges.y;
+            float outerHeight = size.y + edges.z + edges.w;
             // The stack from the bottom is the numbers row, then the bar, then the name 2 units
             // higher. With defaults (number size 16, name size 20, bar 8) the bar starts at 20,
             // the name at 34, and the plate is 62 high.
@@ -314,13 +314,13 @@ namespace NearbyHealth {
             numbers.rectTransform.sizeDelta = new Vector2(insideNumbers ? size.x : Mathf.Max(numberSize * 9f, outerWidth), numberHeight);
             // The bar is shifted by half the difference between right and left edges, so the inner
             // track stays centred over the name even when the frame edges are uneven.
-            bar.anchoredPosition = new Vector2((border.y - border.x) / 2f, barBottom + outerHeight / 2f);
+            bar.anchoredPosition = new Vector2((edges.y - edges.x) / 2f, barBottom + outerHeight / 2f);
             bar.sizeDelta = new Vector2(outerWidth, outerHeight);
-            track.anchoredPosition = new Vector2((border.x - border.y) / 2f, innerCenter);
+            track.anchoredPosition = new Vector2((edges.x - edges.y) / 2f, innerCenter);
             track.sizeDelta = size;
             // The fill pivots at its left middle and starts at the left edge width, so it grows
             // rightward from the start of the track.
-            fill.rectTransform.anchoredPosition = new Vector2(border.x, innerCenter);
+            fill.rectTransform.anchoredPosition = new Vector2(edges.x, innerCenter);
         }
 
         public void Draw(Vector2 position, float scale, float alpha, string playerName, int current, int maximum, Settings settings) {
@@ -328,8 +328,8 @@ namespace NearbyHealth {
         }
 
         public void DrawPreview(Vector2 center, Vector2 available, Settings settings, string frameStyle, string fontStyle) {
-            FrameSkin frame = skins == null ? null : skins.Frame(frameStyle);
-            Render(Vector2.zero, 1f, 1f, "Mitspieler", frame != null && frame.WarningLights ? 25 : 78, 100, settings, frameStyle, fontStyle, true);
+            FrameSkin skin = skins == null ? null : skins.Frame(frameStyle);
+            Render(Vector2.zero, 1f, 1f, "Mitspieler", skin != null && skin.WarningLights ? 25 : 78, 100, settings, frameStyle, fontStyle, true);
             Vector2 size = rect.sizeDelta;
             // The preview fits the available area and never grows beyond 1.45. A 160x62 plate in a
             // 200x100 area gives min(1.25, 1.61) = 1.25.
