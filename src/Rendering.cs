@@ -94,7 +94,7 @@ namespace NearbyHealth
             {
                 // The first line holds the em size used for scaling. Every later line must have at
                 // least eight tab-separated columns, or the indexing throws.
-                var cell = ReadFloat(reader.ReadLine());
+                var em = ReadFloat(reader.ReadLine());
                 string line;
                 while ((line = reader.ReadLine()) != null)
                 {
@@ -114,7 +114,7 @@ namespace NearbyHealth
                         new Rect(ReadFloat(columns[6]), ReadFloat(columns[7]) - sourceHeight,
                             sourceWidth, sourceHeight), uv, ReadFloat(columns[5])));
                 }
-                return new NameFont(sheet, cell, glyphs);
+                return new NameFont(sheet, em, glyphs);
             }
         }
 
