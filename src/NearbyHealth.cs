@@ -20,10 +20,10 @@ namespace NearbyHealth {
         public KeyboardShortcut ReloadKey { get; private set; }
         public KeyboardShortcut NameOnlyKey { get; private set; }
         public KeyboardShortcut DesignMenuKey { get; private set; }
-        private readonly ConfigEntry<float> range, scale, height, farHealthScale, opacity, fadeDistance;
+        private readonly ConfigEntry<float> range, scale, headOffset, farHealthScale, opacity, fadeDistance;
         public float Range { get { return HealthRules.Bounded(range.Value, 1f, 100f, 10f); } }
         public float Scale { get { return HealthRules.Bounded(scale.Value, 0.5f, 2.5f, 1f); } }
-        public float Height { get { return HealthRules.Bounded(height.Value, 0.1f, 1.5f, 0.4f); } }
+        public float HeadOffset { get { return HealthRules.Bounded(headOffset.Value, 0.1f, 1.5f, 0.4f); } }
         public float FarHealthScale { get { return HealthRules.Bounded(farHealthScale.Value, 0.4f, 1f, 0.58f); } }
         public float Opacity { get { return HealthRules.Bounded(opacity.Value, 0.1f, 1f, 0.85f); } }
         public float FadeDistance { get { return HealthRules.Bounded(fadeDistance.Value, 0f, 10f, 1f); } }
@@ -62,7 +62,7 @@ namespace NearbyHealth {
                 "HP-Zahlen mittig im Balken statt darunter anzeigen. Gilt, wenn ShowNumbers aktiv ist.");
             DistanceScaling = config.Bind("Appearance", "DistanceScaling", true, "Anzeige mit Entfernung moderat verkleinern.");
             scale = Number(config, "Appearance", "Scale", 1f, 0.5f, 2.5f, "Groesse; automatisch an Bildschirmhoehe angepasst.");
-            height = Number(config, "Appearance", "HeadOffset", 0.4f, 0.1f, 1.5f,
+            headOffset = Number(config, "Appearance", "HeadOffset", 0.4f, 0.1f, 1.5f,
                 "Hoehe der gesamten Anzeige ueber dem animierten Kopf in Metern. Gilt fuer beide Ansichten.", "REPOConfigStep=0.01");
             farHealthScale = Number(config, "Appearance", "FarHealthScale", 0.58f, 0.4f, 1f,
                 "Groessenfaktor ab 12 m in der Ansicht mit Lebensbalken. Gilt bei aktivem DistanceScaling.", "REPOConfigStep=0.01");

@@ -66,7 +66,7 @@ public sealed class Plugin : BaseUnityPlugin
         if (Time.unscaledTime >= nextScan) { SyncPlayers(director.PlayerList, local); nextScan = Time.unscaledTime + .5f; }
         // Scale is relative to a 1080-pixel-high screen. For example, 1440 pixels with Scale 1
         // gives 1.333.
-        var cameraPosition = camera.transform.position; float range = settings.Range, scale = Screen.height / 1080f * settings.Scale; bool nameOnly = settings.NameOnly.Value; float height = settings.Height;
+        var cameraPosition = camera.transform.position; float range = settings.Range, scale = Screen.height / 1080f * settings.Scale; bool nameOnly = settings.NameOnly.Value; float headOffset = settings.HeadOffset;
         foreach (var pair in plates)
         {
             var player = pair.Key; var plate = pair.Value;
@@ -74,7 +74,7 @@ public sealed class Plugin : BaseUnityPlugin
             bool hasHealth = bindings.HasHealth(player.playerHealth); if (!hasHealth && !nameOnly) { plate.Hide(); continue; }
             var visuals = player.playerAvatarVisuals; var head = visuals.headLookAtTransform; if (!head) { plate.Hide(); continue; }
             var headPosition = head.position; float distance = Vector3.Distance(cameraPosition, headPosition);
-            var anchor = headPosition + Vector3.up * height; var view = camera.WorldToViewportPoint(anchor);
+            var anchor = headPosition + Vector3.up * headOffset; var view = camera.WorldToViewportPoint(anchor);
             if (!HealthRules.InView(distance, range, view.x, view.y, view.z, camera.nearClipPlane)) { plate.Hide(); continue; }
             if (settings.RequireLineOfSight.Value)
             {
