@@ -75,10 +75,10 @@ internal sealed class AppearanceMenu
 
     void Apply()
     {
-        var frameSkin = choices[0][draft[0]]; var nameFont = choices[1][draft[1]]; var old0 = entries[0].Value; var old1 = entries[1].Value;
+        var frameSkin = choices[0][draft[0]]; var nameFont = choices[1][draft[1]]; var savedFrameSkin = entries[0].Value; var savedNameFont = entries[1].Value;
         // Autosave is paused so both values land in one Save call. On failure the old values are
         // restored while autosave is still off, and the panel stays open so Enter can retry.
-        if (frameSkin != old0 || nameFont != old1) { var save = config.SaveOnConfigSet; config.SaveOnConfigSet = false; try { entries[0].Value = frameSkin; entries[1].Value = nameFont; config.Save(); } catch (Exception) { entries[0].Value = old0; entries[1].Value = old1; status.text = "Speichern fehlgeschlagen · erneut Enter drücken"; return; } finally { config.SaveOnConfigSet = save; } }
+        if (frameSkin != savedFrameSkin || nameFont != savedNameFont) { var save = config.SaveOnConfigSet; config.SaveOnConfigSet = false; try { entries[0].Value = frameSkin; entries[1].Value = nameFont; config.Save(); } catch (Exception) { entries[0].Value = savedFrameSkin; entries[1].Value = savedNameFont; status.text = "Speichern fehlgeschlagen · erneut Enter drücken"; return; } finally { config.SaveOnConfigSet = save; } }
         Close();
     }
 
